@@ -3,10 +3,10 @@
 # through the published program. Prints "N passed, N failed" last; exits 1 on any failure.
 set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
-tmp=$(mktemp -d)
+tmp=$(mktemp -d) pid=
 trap 'kill $pid 2>/dev/null; rm -rf "$tmp"' EXIT
 dotnet publish "$root/src" -o "$tmp/pub" >"$tmp/publish.log" || { cat "$tmp/publish.log"; exit 1; }
-passed=0 failed=0 pid=
+passed=0 failed=0
 
 check() { # name, then a command that must succeed
     local name=$1; shift
