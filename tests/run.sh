@@ -34,7 +34,8 @@ start() {
 # stop DIR: ends the game with a line and returns the launcher's exit code.
 stop() { echo 1<>"$1/in"; wait "$pid"; }
 
-mo() { curl -s -m 5 -G --data-urlencode "u=$1" http://127.0.0.1:47321/mo; }
+# mo ADDRESS [CURL OPTION...]: asks the launcher to open ADDRESS, as the game does, and prints the answer.
+mo() { curl -s -m 5 -G --data-urlencode "u=$1" "${@:2}" http://127.0.0.1:47321/mo; }
 
 # opened DIR N [ADDRESS]: the browser stand-in printed ADDRESS, or any address, exactly N times.
 opened() { sleep 0.3; [ "$(grep -cF "browser opens ${3:-}" "$1/log")" = "$2" ]; }
@@ -66,8 +67,7 @@ sleep 2.1
 check "host not in SERVER.json" [ "$(mo http://other.example/oauth/start)" = khong ]
 check "scheme not http or https" [ "$(mo ftp://login.game.example/oauth/start)" = khong ]
 check "path not /oauth/... or /dn" [ "$(mo http://login.game.example/oauth)" = khong ]
-check "request line not GET /mo?u=" \
-    [ "$(curl -s -m 5 -X POST "http://127.0.0.1:47321/mo?u=http%3A%2F%2Fweb.game.example%2Fdn")" = khong ]
+check "request line not GET /mo?u=" [ "$(mo http://web.game.example/dn -X POST)" = khong ]
 check "rejected requests do not delay the next valid one" [ "$(mo http://web.game.example/oauth/cb)" = ok ]
 check "a valid address within two seconds" [ "$(mo http://web.game.example/dn)" = khong ]
 check "rejected addresses open nothing" opened "$d" 3
