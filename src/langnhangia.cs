@@ -30,10 +30,10 @@ class LangNhanGia
         string goc = AppDomain.CurrentDomain.BaseDirectory;
         // Uses a "game" subfolder when present, otherwise the launcher's own folder, for both the
         // settings file and the executable.
-        string gameDir2 = Directory.Exists(Path.Combine(goc, "game")) ? Path.Combine(goc, "game") : goc;
+        string gameDir = Directory.Exists(Path.Combine(goc, "game")) ? Path.Combine(goc, "game") : goc;
         try
         {
-            string json = File.ReadAllText(Path.Combine(gameDir2, "Resources", "SERVER.json"));
+            string json = File.ReadAllText(Path.Combine(gameDir, "Resources", "SERVER.json"));
             Match mc = Regex.Match(json, "\"central\"\\s*:\\s*\"(?:https?://)?([^\":/]+)");
             if (mc.Success) MayChu.Add(mc.Groups[1].Value);
             Match mw = Regex.Match(json, "\"web\"\\s*:\\s*\\[([^\\]]*)\\]");
@@ -56,7 +56,6 @@ class LangNhanGia
         }
         catch { }
 
-        string gameDir = gameDir2;
         string exe = Path.Combine(gameDir, "NinjaHeroes.exe");
         if (!File.Exists(exe))
         {
